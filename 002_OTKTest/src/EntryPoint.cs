@@ -155,7 +155,7 @@ namespace OTKTest
                 return CurrentPackage.PartExists(partUri);
             }
 
-            public override Stream OpenInputFileStream(string path, FileMode mode, FileAccess access, FileShare share)
+            public Stream OpenInputFileStream(string path, FileMode mode, FileAccess access, FileShare share)
             {
                 // Only plain open-for-read requests are served from the package, and a matching
                 // part wins over a disk file. Share and bufferSize are not applied to parts.
@@ -193,7 +193,7 @@ namespace OTKTest
                 else
                     return new FileStream(path, mode, access, share, bufferSize);
             }
-            public override Stream OpenInputFileStream(string path)
+            public Stream OpenInputFileStream(string path)
             {
                 Uri partUri = ToPackagePath(path);
                 if (CurrentPackage.PartExists(partUri))

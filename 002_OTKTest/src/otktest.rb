@@ -1,0 +1,2 @@
+# Prints the arguments OTKTest was started with, one a line.
+ARGV.each { |argument| puts argument }
