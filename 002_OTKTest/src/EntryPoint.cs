@@ -57,7 +57,7 @@ namespace OTKTest
             /// Maps a disk path to a package part URI relative to the app domain base directory,
             /// plus RelativeSearchPath when one is set. A base of C:\app and a path of
             /// C:\app\lib\x.dll leave "\lib\x.dll" as the relative part. Paths outside the base are
-            /// used as given.
+            /// used as given, less their root (C:\ or /).
             /// </summary>
             private Uri ToPackageLoadPath(string path)
             {
@@ -74,7 +74,7 @@ namespace OTKTest
                         fullPath.Substring(fullBasePath.Length, fullPath.Length - fullBasePath.Length);
                     return PackUriHelper.CreatePartUri(new Uri(relativePath, UriKind.Relative));
                 }
-                return PackUriHelper.CreatePartUri(new Uri(path, UriKind.Relative));
+                return PackUriHelper.CreatePartUri(new Uri(path.Substring(Path.GetPathRoot(path).Length), UriKind.Relative));
             }
 
             /// <summary>
@@ -93,7 +93,7 @@ namespace OTKTest
                         fullPath.Substring(fullBasePath.Length, fullPath.Length - fullBasePath.Length);
                     return PackUriHelper.CreatePartUri(new Uri(relativePath, UriKind.Relative));
                 }
-                return PackUriHelper.CreatePartUri(new Uri(path, UriKind.Relative));
+                return PackUriHelper.CreatePartUri(new Uri(path.Substring(Path.GetPathRoot(path).Length), UriKind.Relative));
             }
 
             /// <summary>
