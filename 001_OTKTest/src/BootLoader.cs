@@ -7,9 +7,6 @@ namespace OTKTest
 {
   public class BootLoader
   {
-    public BootLoader()
-    { }
-
     private static Assembly LoadAssemblyFromPackage(AppDomain domain, Package package, string file)
     {
       var uri = PackUriHelper.CreatePartUri(new Uri(file, UriKind.Relative));

@@ -46,7 +46,6 @@ namespace OTKTest
         public class PackagePAL : PlatformAdaptationLayer
         {
             public PackagePAL(Package pkg)
-                : base()
             {
                 CurrentPackage = pkg;
             }
